@@ -323,11 +323,9 @@ namespace FallenFriends
                             if (old != null) {
                                 Vector3 spawnpos = Vector3.zero;
                                 Quaternion spawnrot = Quaternion.identity;
-                                // The given transform is used only if the position is not the
-                                // origin and the rotation is not identity. Otherwise the old
-                                // body's transform is used, so an ally standing exactly at the
-                                // origin spawns the player at their own last spot.
-                                if (position != Vector3.zero && rotation != Quaternion.identity)
+                                // The given transform is used unless neither is given (the
+                                // origin with identity); only then the old body's transform.
+                                if (position != Vector3.zero || rotation != Quaternion.identity)
                                 {
                                     spawnpos = position;
                                     spawnrot = rotation;

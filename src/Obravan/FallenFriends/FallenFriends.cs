@@ -140,10 +140,11 @@ namespace Obravan.FallenFriends
                     Print("Player exists!");
 
                     // No other player is alive with their own character, so the remaining drone
-                    // players are killed too. gameHasEnded then stops this death and later deaths
-                    // from turning into drones, so the run can end.
+                    // players are killed too. gameHasEnded is set first, so neither their deaths
+                    // nor this one turn into drones, and the run can end.
                     if (getOtherNonDronePlayers(player).Count == 0)
                     {
+                        gameHasEnded = true;
                         Print("Killing all drone players.");
                         getOtherDronePlayers(player).ForEach(pl =>
                         {
@@ -157,7 +158,6 @@ namespace Obravan.FallenFriends
                         });
 
                         Print("Game should end now!");
-                        gameHasEnded = true;
                     }
 
 
@@ -194,10 +194,9 @@ namespace Obravan.FallenFriends
                                 && (x.gameObject.GetComponent<MasterSuicideOnTimer>() == null)
                                 ).Cast<CharacterMaster>().ToList();
                                 Print(npcs.ToString());
-                                // RespawnWithoutAllies sends every respawn to the stock drone
-                                // list, even when allies exist. With no candidates the stock
-                                // drones are used either way.
-                                if (!alwaysRespawn.Value && npcs.Count != 0)
+                                // An ally is taken over whenever one exists. With no candidates
+                                // the stock drones are used only when RespawnWithoutAllies is on.
+                                if (npcs.Count != 0)
                                 {
                                     
                                     // Random.Next excludes its upper bound. With 3 candidates it
@@ -232,14 +231,14 @@ namespace Obravan.FallenFriends
 
                                     }
                                 }
-                                else
+                                else if (alwaysRespawn.Value)
                                 {
                                     List<string> defaultdrones = new List<string>();
                                     Print("Trying to respawn " + currentplayer.GetDisplayName());
                                     //adding default drones to the list in case the player has no NPCs.
                                     defaultdrones.Add("Drone1Body");
                                     defaultdrones.Add("Drone2Body");
-                                    defaultdrones.Add("FlameDronebody");
+                                    defaultdrones.Add("FlameDroneBody");
                                     defaultdrones.Add("MissileDroneBody");
 
                                     string char_name = defaultdrones[rnd.Next(0, defaultdrones.Count)];
@@ -320,10 +319,10 @@ namespace Obravan.FallenFriends
             return orig(self, activator);
         }
 
-        //disable pickups on drone players
+        //disable pickups on drone players unless AllowItemPickup is on
         private bool GenericPickupController_BodyHasPickupPermission(On.RoR2.GenericPickupController.orig_BodyHasPickupPermission orig, CharacterBody body)
         {
-            if (body.master != null && dronePlayers.Contains(body.master))
+            if (body.master != null && dronePlayers.Contains(body.master) && !PickupItems.Value)
             {
                 return false;
             }
