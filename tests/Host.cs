@@ -28,7 +28,9 @@ namespace Tests
             host.StandardInput.Close();
             string output = host.StandardOutput.ReadToEnd();
             host.WaitForExit();
-            return (output, File.ReadAllText(file));
+            string written = File.ReadAllText(file);
+            Directory.Delete(folder, true);
+            return (output, written);
         }
 
         // The lines that each status printed for the masters of that name, in order.
