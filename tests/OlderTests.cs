@@ -64,6 +64,10 @@ namespace Tests
         {
             string output = Host.Run(Plugin, Players + "join P3 EngiBody\nally Drone1Body\nstart\nkill P1\nstatus\nstage\nstatus\n").output;
             Assert.Equal(["P1: Drone1Body alive", "P1: CommandoBody alive"], Host.Status(output, "P1"));
+            // A minion's death leaves one player in their own body: the run goes on, and both spawn.
+            output = Host.Run(Plugin, Players + "ally Drone1Body\nstart\nkill P1\nkill P1\nwait 0.02\nstage\nstatus\n").output;
+            Assert.Equal(["P1: CommandoBody alive"], Host.Status(output, "P1"));
+            Assert.Equal(["P2: HuntressBody alive"], Host.Status(output, "P2"));
         }
 
         [Fact]

@@ -112,6 +112,12 @@ namespace FallenFriends
                         player.master.TrueKill();
                     });
                 }
+                else
+                {
+                    // A living player still in their own body means the run goes on, so a
+                    // game-over flag that a death set is cleared before the next stage's respawns.
+                    gameEnded = false;
+                }
                 orig(self);
             };
             On.RoR2.CharacterMaster.OnBodyDeath += (orig, self, masterbody) =>
@@ -120,7 +126,7 @@ namespace FallenFriends
                 // are taken.
                 orig(self, masterbody);
                 // With one or fewer players left with a body, no takeover happens and the
-                // game-over flag stays set for the rest of the run.
+                // game-over flag stays set until a player is seen alive in their own body.
                 if (GetLivingPlayers().Count <= 1)
                 {
                     gameEnded = true;
@@ -254,7 +260,7 @@ namespace FallenFriends
                 {
                     PlayerCharacterMasterController player = ((Component)characterMaster).GetComponent<PlayerCharacterMasterController>();
                     string playerName = player.networkUser.GetNetworkPlayerName().GetResolvedName();
-                    if (player != null && oldBodyPrefabs[playerName] != null)
+                    if (player != null && oldBodyPrefabs.ContainsKey(playerName) && oldBodyPrefabs[playerName] != null)
                     {
                         GameObject body = BodyCatalog.FindBodyPrefab(oldBodyPrefabs[playerName]);
                         
