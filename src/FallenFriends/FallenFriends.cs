@@ -18,8 +18,8 @@ namespace FallenFriends
         HashSet<string> controllingAllies = new HashSet<string>();
         public bool gameEnded;
         public bool doSpawnAnyways;
-        public static BepInEx.Configuration.ConfigEntry<bool> alwaysRespawn;
-        public static BepInEx.Configuration.ConfigEntry<bool> UnlimitedRespawns;
+        public static ConfigEntry<bool> alwaysRespawn;
+        public static ConfigEntry<bool> UnlimitedRespawns;
         /// <summary>
         /// Counts players whose master currently has a body.
         /// </summary>
@@ -30,7 +30,7 @@ namespace FallenFriends
         public List<PlayerCharacterMasterController> GetLivingPlayers()
         {
             List<PlayerCharacterMasterController> players = new List<PlayerCharacterMasterController>();
-            R2API.Utils.EnumerableExtensions.ForEachTry(PlayerCharacterMasterController.instances, (instance) =>
+            PlayerCharacterMasterController.instances.ForEachTry(instance =>
             {
                 if (instance.master.hasBody)
                 {
@@ -45,7 +45,7 @@ namespace FallenFriends
         public List<PlayerCharacterMasterController> GetLivingNonDronePlayers()
         {
             List<PlayerCharacterMasterController> players = new List<PlayerCharacterMasterController>();
-            R2API.Utils.EnumerableExtensions.ForEachTry(PlayerCharacterMasterController.instances, (instance) =>
+            PlayerCharacterMasterController.instances.ForEachTry(instance =>
             {
                 if (instance.master.hasBody )
                 {
@@ -65,8 +65,8 @@ namespace FallenFriends
         }
         public void Awake()
         {
-            alwaysRespawn = base.Config.Bind<bool>("Settings", "RespawnWithoutAllies", false, "Respawn players as drones if they do not own any allies.");
-            UnlimitedRespawns = base.Config.Bind<bool>("Settings", "UnlimitedRespawns", false, "Respawn any amount of times instead of the default only 1 respawn per stage.");
+            alwaysRespawn = Config.Bind<bool>("Settings", "RespawnWithoutAllies", false, "Respawn players as drones if they do not own any allies.");
+            UnlimitedRespawns = Config.Bind<bool>("Settings", "UnlimitedRespawns", false, "Respawn any amount of times instead of the default only 1 respawn per stage.");
 
             On.RoR2.Run.Start += (orig, self) =>
             {
@@ -157,7 +157,7 @@ namespace FallenFriends
                             {
                                 masters = CharacterMaster.readOnlyInstancesList.Where(x => x.GetBody()?.isPlayerControlled == false && x.teamIndex == TeamIndex.Player && x.bodyPrefab.name != "Drone2Body" && x.bodyPrefab.name != "EngiTurretBody" && x.bodyPrefab.name != "Turret1Body");
                             }
-                            List<CharacterMaster> masterList = masters.Cast<CharacterMaster>().ToList<CharacterMaster>();
+                            List<CharacterMaster> masterList = masters.ToList();
 
                             // hasTakenAlly per player: 0 means original body, 1 means took over
                             // once this stage, 2 means died again after taking over. A player at 1
@@ -258,7 +258,7 @@ namespace FallenFriends
                 // Once gameEnded is set, orig is skipped too, so no one respawns.
                 if (!gameEnded)
                 {
-                    PlayerCharacterMasterController player = ((Component)characterMaster).GetComponent<PlayerCharacterMasterController>();
+                    PlayerCharacterMasterController player = characterMaster.GetComponent<PlayerCharacterMasterController>();
                     string playerName = player.networkUser.GetNetworkPlayerName().GetResolvedName();
                     if (player != null && oldBodyPrefabs.ContainsKey(playerName) && oldBodyPrefabs[playerName] != null)
                     {

@@ -192,7 +192,7 @@ namespace Obravan.FallenFriends
                                 && x.bodyPrefab.name != "LemurianMonsterMaster"
                                 && x.bodyPrefab.name != "SquidTurretBody"
                                 && (x.gameObject.GetComponent<MasterSuicideOnTimer>() == null)
-                                ).Cast<CharacterMaster>().ToList();
+                                ).ToList();
                                 Print(npcs.ToString());
                                 // An ally is taken over whenever one exists. With no candidates
                                 // the stock drones are used only when RespawnWithoutAllies is on.
