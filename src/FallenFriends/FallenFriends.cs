@@ -138,11 +138,11 @@ namespace FallenFriends
                 }
                 if (!gameEnded)
                 {
-                    PlayerCharacterMasterController player2 = self.GetComponent<PlayerCharacterMasterController>();
+                    PlayerCharacterMasterController player = self.GetComponent<PlayerCharacterMasterController>();
                     // preventGameOver masters are excluded from the takeover.
-                    if (player2 != null && !self.preventGameOver)
+                    if (player != null && !self.preventGameOver)
                     {
-                        controllingAllies.Add(player2.networkUser.GetNetworkPlayerName().GetResolvedName());
+                        controllingAllies.Add(player.networkUser.GetNetworkPlayerName().GetResolvedName());
 
                         if (PlayerCharacterMasterController.instances[0] != null)
                         {
@@ -165,26 +165,26 @@ namespace FallenFriends
                             // on, these states are never advanced here.
                             if (!UnlimitedRespawns.Value)
                             {
-                                if (hasTakenAlly.ContainsKey(player2.networkUser.GetNetworkPlayerName().GetResolvedName()))
+                                if (hasTakenAlly.ContainsKey(player.networkUser.GetNetworkPlayerName().GetResolvedName()))
                                 {
                                     // A second death in the same stage ends here, so the player
                                     // stays dead until the next stage's respawn resets the state
                                     // to 0.
-                                    if (hasTakenAlly[player2.networkUser.GetNetworkPlayerName().GetResolvedName()] == 1)
+                                    if (hasTakenAlly[player.networkUser.GetNetworkPlayerName().GetResolvedName()] == 1)
                                     {
-                                        hasTakenAlly[player2.networkUser.GetNetworkPlayerName().GetResolvedName()] = 2;
+                                        hasTakenAlly[player.networkUser.GetNetworkPlayerName().GetResolvedName()] = 2;
                                         return;
                                     }
-                                    if (hasTakenAlly[player2.networkUser.GetNetworkPlayerName().GetResolvedName()] == 0)
+                                    if (hasTakenAlly[player.networkUser.GetNetworkPlayerName().GetResolvedName()] == 0)
                                     {
-                                        hasTakenAlly[player2.networkUser.GetNetworkPlayerName().GetResolvedName()] = 1;
+                                        hasTakenAlly[player.networkUser.GetNetworkPlayerName().GetResolvedName()] = 1;
                                     }
                                 }
                                 else
                                 {
                                     // The first death with no entry counts as the stage's one
                                     // takeover, even if no ally or drone is then found.
-                                    hasTakenAlly[player2.networkUser.GetNetworkPlayerName().GetResolvedName()] = 1;
+                                    hasTakenAlly[player.networkUser.GetNetworkPlayerName().GetResolvedName()] = 1;
                                 }
                             }
                             
@@ -196,16 +196,16 @@ namespace FallenFriends
 
                                 if (ally.GetBodyObject().GetComponent<HealthComponent>().alive)
                                 {
-                                    string playerName = player2.networkUser.GetNetworkPlayerName().GetResolvedName();
-                                    GameObject gameObject = player2.master.GetBodyObject();
+                                    string playerName = player.networkUser.GetNetworkPlayerName().GetResolvedName();
+                                    GameObject playerBody = player.master.GetBodyObject();
                                     GameObject body = BodyCatalog.FindBodyPrefab(ally.bodyPrefab.name);
                                     Vector3 position = ally.GetBodyObject().transform.position;
                                     Quaternion rotation = ally.GetBodyObject().transform.rotation;
                                     // The dead player's body is moved onto the ally before the
                                     // ally is killed, so its transform still holds the spot where
                                     // the replacement body spawns.
-                                    gameObject.transform.position = position;
-                                    gameObject.transform.rotation = rotation;
+                                    playerBody.transform.position = position;
+                                    playerBody.transform.rotation = rotation;
 
                                     
                                     // The ally is removed first so the chosen minion is not left
@@ -236,13 +236,13 @@ namespace FallenFriends
                                 // three.
                                 string randomDrone = droneTypes[random.Next(0, droneTypes.Count)];
 
-                                string playerName = player2.networkUser.GetNetworkPlayerName().GetResolvedName();
-                                GameObject gameObject = player2.master.GetBodyObject();
+                                string playerName = player.networkUser.GetNetworkPlayerName().GetResolvedName();
+                                GameObject playerBody = player.master.GetBodyObject();
                                 GameObject body = BodyCatalog.FindBodyPrefab(randomDrone);
-                                Vector3 position = gameObject.transform.position;
-                                Quaternion rotation = gameObject.transform.rotation;
-                                gameObject.transform.position = position;
-                                gameObject.transform.rotation = rotation;
+                                Vector3 position = playerBody.transform.position;
+                                Quaternion rotation = playerBody.transform.rotation;
+                                playerBody.transform.position = position;
+                                playerBody.transform.rotation = rotation;
 
                                 SetPrefab(playerName, body, position, rotation);
                             }
